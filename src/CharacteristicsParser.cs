@@ -48,12 +48,12 @@ namespace Rensator.ORF.ImageSpamAgent
                 String.Compare(mimePart.ContentMediaType, "image/png", true) == 0 ||
                 String.Compare(mimePart.ContentMediaType, "image/jpeg", true) == 0)
             {
-                // An image counts as embedded unless its disposition type is exactly "attachment";
-                // the comparison is case-sensitive.
+                // An image counts as embedded unless its disposition type is "attachment", in any
+                // letter case.
                 bool attachment = true;
                 if (mimePart.Fields["urn:schemas:httpmail:content-disposition-type"].Value != null)
                 {
-                    attachment = !(String.Compare(mimePart.Fields["urn:schemas:httpmail:content-disposition-type"].Value.ToString(), "attachment") == 0);
+                    attachment = !(String.Compare(mimePart.Fields["urn:schemas:httpmail:content-disposition-type"].Value.ToString(), "attachment", true) == 0);
                 }
                 if (attachment)
                     imageParts.Add(mimePart);

@@ -32,7 +32,7 @@ namespace Rensator.ORF.ImageSpamAgent
 
             Message msg = new Message();
 
-            using (FileStream fs = new FileStream(emailFileSpec, FileMode.Open))
+            using (FileStream fs = new FileStream(emailFileSpec, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 if (fs.Length > 1024 && fs.Length <= 204800) // only accept messages between 1KB and 200KB!
                 {

@@ -56,6 +56,7 @@ namespace ImageSpamScanner.Tests
             EmailInformation info = Parse(Multipart("mixed",
                 Multipart("related", Html, Image("image/gif", "", AnimatedGif)),
                 Image("image/gif", "Content-Disposition: attachment\n", Gif),
+                Image("image/gif", "Content-Disposition: Attachment\n", Gif),
                 Image("image/png", "Content-Disposition: inline\n", "bm90IGFuIGltYWdl")), log);
 
             Assert.True(info.HasHtmlPart);

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Rensator.ORF.ImageSpamAgent;
 using Xunit;
 
@@ -73,6 +75,13 @@ namespace ImageSpamScanner.Tests
             string output;
             Assert.Equal(96, Run(out output, "-check", ExampleMail));
             Assert.Equal("Image spam probability is 96%.\n", output);
+
+            // A mail that another program holds open for writing is still read.
+            using (new FileStream(ExampleMail, FileMode.Open, FileAccess.Write, FileShare.Read))
+            {
+                MethodInfo checkMail = typeof(Program).GetMethod("CheckMail", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.Equal(96, checkMail.Invoke(new Program(), new object[] { ExampleMail, new List<EvalLogItem>() }));
+            }
         }
 
         [Fact]
