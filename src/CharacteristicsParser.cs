@@ -50,12 +50,12 @@ namespace Rensator.ORF.ImageSpamAgent
             {
                 // An image counts as embedded unless its disposition type is "attachment", in any
                 // letter case.
-                bool attachment = true;
+                bool embedded = true;
                 if (mimePart.Fields["urn:schemas:httpmail:content-disposition-type"].Value != null)
                 {
-                    attachment = !(String.Compare(mimePart.Fields["urn:schemas:httpmail:content-disposition-type"].Value.ToString(), "attachment", true) == 0);
+                    embedded = !(String.Compare(mimePart.Fields["urn:schemas:httpmail:content-disposition-type"].Value.ToString(), "attachment", true) == 0);
                 }
-                if (attachment)
+                if (embedded)
                     imageParts.Add(mimePart);
             }
 
@@ -170,10 +170,10 @@ namespace Rensator.ORF.ImageSpamAgent
                     ADODB.Stream s = p.GetDecodedContentStream();
                     // Read through the COM IStream interface to copy the whole decoded body into a
                     // byte array in one call.
-                    System.Runtime.InteropServices.ComTypes.IStream fs = (System.Runtime.InteropServices.ComTypes.IStream)s;
+                    System.Runtime.InteropServices.ComTypes.IStream comStream = (System.Runtime.InteropServices.ComTypes.IStream)s;
                     int imgSize = s.Size;
                     byte[] b = new byte[imgSize];
-                    fs.Read(b, imgSize, System.IntPtr.Zero);
+                    comStream.Read(b, imgSize, System.IntPtr.Zero);
                     System.IO.MemoryStream ms = new System.IO.MemoryStream(b);
 
                     System.Drawing.Image img = System.Drawing.Image.FromStream(ms);
