@@ -154,7 +154,7 @@ namespace Rensator.ORF.ImageSpamAgent
 
                     // The file name outlook.jpg alone marks the image; otherwise a
                     // content-description or content-location header does.
-                    ii.LooksOutlookGenerated = hasOutlookFileName ? hasOutlookFileName : hasContentMetaData;
+                    ii.LooksOutlookGenerated = hasOutlookFileName || hasContentMetaData;
 
                     if (p.Fields["urn:schemas:mailheader:content-id"].Value != null)
                     {
